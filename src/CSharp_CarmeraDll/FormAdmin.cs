@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using ClariDocPro;
 using ClariDocPro.Services;
+using AppContext = ClariDocPro.AppContext;
 
 namespace CSharp_CarmeraDll
 {
@@ -33,7 +34,7 @@ namespace CSharp_CarmeraDll
         private dynamic currentStats;
         private DataGridView dgvClients;
 
-        private bool IsSuperAdmin => _ctx.Session?.Role == "superadmin";
+        private bool IsSuperAdmin => _ctx.Session?.Role == "SUPERADMIN";
         private int? CurrentClientId => IsSuperAdmin ? (int?)null : _ctx.Session?.ClientId;
 
         public FormAdmin(AppContext ctx)
@@ -260,7 +261,7 @@ namespace CSharp_CarmeraDll
                     }
                     try
                     {
-                        int targetClientId = IsSuperAdmin ? (int)cbSociete.SelectedValue : _ctx.Session.ClientId;
+                        int targetClientId = IsSuperAdmin ? Convert.ToInt32(cbSociete.SelectedValue) : _ctx.Session.ClientId;
                         string finalEmail = txtEmail.Text.Trim().ToLower();
                         await ApiService.AjouterUtilisateurAsync(txtNom.Text.Trim(), finalEmail, txtMdp.Text, cbRole.SelectedItem.ToString(), targetClientId);
                         

@@ -124,14 +124,14 @@ namespace ClariDocPro.Services
 
                     return new
                     {
-                        success = true,
-                        statut = data.statut?.ToString(),
-                        message = "Licence valide.",
-                        client_id = data.client_id,
-                        client_nom = data.client_nom?.ToString(),
-                        cle_chiffree = data.cle_chiffree?.ToString(),
-                        aes_key_hex = data.aes_key_hex?.ToString(),
-                        iv_hex = data.iv_hex?.ToString()
+                        Success = true,
+                        Statut = data.statut?.ToString(),
+                        Message = "Licence valide.",
+                        ClientId = data.client_id,
+                        ClientNom = data.client_nom?.ToString(),
+                        CleChiffree = data.cle_chiffree?.ToString(),
+                        AesKeyHex = data.aes_key_hex?.ToString(),
+                        IvHex = data.iv_hex?.ToString()
                     };
                 }
                 else
@@ -154,9 +154,9 @@ namespace ClariDocPro.Services
 
                     return new
                     {
-                        success = false,
-                        statut = (errorData != null && errorData.statut != null) ? errorData.statut.ToString() : "ERREUR_SERVEUR",
-                        message = msg
+                        Success = false,
+                        Statut = (errorData != null && errorData.statut != null) ? errorData.statut.ToString() : "ERREUR_SERVEUR",
+                        Message = msg
                     };
                 }
             }
@@ -169,9 +169,9 @@ namespace ClariDocPro.Services
 
                 return new
                 {
-                    success = false,
-                    statut = "ERREUR_RESEAU",
-                    message = "Erreur de connexion au serveur API.\n\nDétails : " + detail + "\n\nVérifiez que le serveur Django est bien lancé sur http://127.0.0.1:8000"
+                    Success = false,
+                    Statut = "ERREUR_RESEAU",
+                    Message = "Erreur de connexion au serveur API.\n\nDétails : " + detail + "\n\nVérifiez que le serveur Django est bien lancé sur http://127.0.0.1:8000"
                 };
             }
         }
@@ -300,7 +300,7 @@ namespace ClariDocPro.Services
             catch { return false; }
         }
 
-        public static async Task<object> GetConfigFtpAsync()
+        public static async Task<dynamic> GetConfigFtpAsync()
         {
             try
             {
@@ -381,7 +381,7 @@ namespace ClariDocPro.Services
                     var json = await response.Content.ReadAsStringAsync();
                     dynamic data = JsonConvert.DeserializeObject(json);
                     int clientId = data.id;
-
+                    await ProlongerAbonnementClientAsync(clientId, dateFin, maxMachines);
                     return clientId;
                 }
             }
@@ -429,7 +429,13 @@ namespace ClariDocPro.Services
 
         public static async Task<bool> ReinitialiserPostesClientAsync(int clientId)
         {
-            return await Task.FromResult(true);
+            try
+            {
+                var content = new StringContent("{}", Encoding.UTF8, "application/json");
+                var response = await _httpClient.PostAsync($"{BaseUrl}/clients/{clientId}/reset_machines/", content);
+                return response.IsSuccessStatusCode;
+            }
+            catch { return false; }
         }
 
         // HISTORIQUES ET FICHIERS
@@ -546,16 +552,16 @@ namespace ClariDocPro.Services
 
                 return new
                 {
-                    UserCount = users?.Rows.Count ?? 0,
-                    FilesCount = filesCount,
-                    TotalSize = (totalSize / 1048576.0).ToString("0.00") + " MB",
+                    TotalUsers = users?.Rows.Count ?? 0,
+                    TotalFiles = filesCount,
+                    TotalSpaceStr = (totalSize / 1048576.0).ToString("0.00") + " MB",
                     LastUpload = DateTime.Now.ToString("dd/MM/yyyy HH:mm"),
-                    Historique = dtHist
+                    Historique7Jours = dtHist
                 };
             }
             catch
             {
-                return new { UserCount = 0, FilesCount = 0, TotalSize = "0 MB", LastUpload = "-", Historique = new DataTable() };
+                return new { TotalUsers = 0, TotalFiles = 0, TotalSpaceStr = "0 MB", LastUpload = "-", Historique7Jours = new DataTable() };
             }
         }
     }

@@ -19,6 +19,8 @@ namespace ClariDocPro
 
 namespace ClariDocPro.Models
 {
+    public enum StatutLicence { VALIDE, ERREUR_RESEAU, MACHINE_NON_AUTORISEE }
+
     /// <summary>
     /// Informations de la session active d'un utilisateur mobile.
     /// </summary>

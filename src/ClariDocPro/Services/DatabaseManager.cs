@@ -374,9 +374,9 @@ namespace ClariDocPro.Services
         }
 
         public async Task LogAsync(
-            int? clientId, int? userId, int? machineId, int? teamId,
-            string action, string entite, int? entiteId,
-            string details, string ip, string resultat)
+            int? clientId, int? userId, int? machineId = null, int? teamId = null,
+            string action = null, string entite = null, int? entiteId = null,
+            string details = null, string ip = null, string resultat = null)
         {
             try
             {
@@ -427,7 +427,7 @@ namespace ClariDocPro.Services
             });
         }
 
-        public async Task<object> GetLicenceLocaleAsync()
+        public async Task<dynamic> GetLicenceLocaleAsync()
         {
             return await Task.Run<object>(() =>
             {
@@ -447,9 +447,9 @@ namespace ClariDocPro.Services
                             {
                                 return new
                                 {
-                                    cle_chiffree = reader["cle_chiffree"].ToString(),
-                                    aes_key_hex = reader["aes_key_hex"].ToString(),
-                                    iv_hex = reader["iv_hex"].ToString()
+                                    CleChiffree = reader["cle_chiffree"].ToString(),
+                                    AesKeyHex = reader["aes_key_hex"].ToString(),
+                                    IvHex = reader["iv_hex"].ToString()
                                 };
                             }
                         }

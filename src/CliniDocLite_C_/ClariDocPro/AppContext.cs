@@ -23,6 +23,7 @@ namespace ClariDocPro
 
         private readonly string _codeClient;
         private int _clientId = 0;
+        private DateTime? _dateFinLicence;
 
         // connectionStringMySQL est gardé pour compatibilité avec Program.cs
         // mais n'a plus d'impact direct : la licence passe par HTTP
@@ -61,6 +62,7 @@ namespace ClariDocPro
                             dynamic data = Newtonsoft.Json.JsonConvert.DeserializeObject(jsonLocal);
 
                             DateTime dateExpiration = Convert.ToDateTime(data.expiration);
+                            _dateFinLicence = dateExpiration;
 
                             if (dateExpiration >= DateTime.Today)
                             {
@@ -121,6 +123,7 @@ namespace ClariDocPro
                     {
                         string jsonPayload = ClariDocPro.Core.CryptoManager.DecrypterLicence(réponseHybride.CleChiffree, réponseHybride.AesKeyHex, réponseHybride.IvHex);
                         dynamic payload = Newtonsoft.Json.JsonConvert.DeserializeObject(jsonPayload);
+                        _dateFinLicence = (DateTime?)payload.expiration;
 
                         var configLicence = new ConfigFtpChiffree
                         {
@@ -234,6 +237,7 @@ namespace ClariDocPro
                 // Enrichir la session avec le hardware_id et machine_id
                 Session.HardwareId = ClariDocPro.Core.HardwareFingerprint.Generer();
                 Session.MachineId  = null;
+                Session.DateFinLicence = _dateFinLicence;
  
                 // Mettre à jour le FTP avec le code_client réel
                 Ftp?.UpdateCodeClient(Session.CodeClient);
@@ -249,7 +253,7 @@ namespace ClariDocPro
             {
                 await Db.LogAsync(
                     clientId: Session.ClientId, userId: Session.UserId,
-                    action: "LOGOUT", cible: "user", cibleId: Session.UserId);
+                    action: "LOGOUT", entite: "user", entiteId: Session.UserId);
             }
             Session = null;
         }

@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Threading;
 using System.Threading.Tasks;
-using WinSCP;
 using Newtonsoft.Json;
 
 namespace CSharp_CarmeraDll

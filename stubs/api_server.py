@@ -151,7 +151,7 @@ def changer_mot_de_passe(db, moi, corps):
 
 
 def lire_config(db, moi, corps):
-    return 200, db.d['config'].get(str(moi['client']), {})
+    return 200, {k: v for k, v in db.d['config'].get(str(moi['client']), {}).items() if k != 'ftp_pass'}
 
 
 def ecrire_config(db, moi, corps):
@@ -159,7 +159,7 @@ def ecrire_config(db, moi, corps):
     db.d['config'][str(moi['client'])] = {
         'ftp_host': corps.get('sftp_host'), 'ftp_user': corps.get('sftp_user'), 'ftp_pass': corps.get('sftp_pass'),
         'ftp_base_path': corps.get('sftp_path'), 'ftp_fingerprint': corps.get('sftp_fingerprint')}
-    return 200, {k: v for k, v in db.d['config'][str(moi['client'])].items() if k != 'ftp_pass'}
+    return lire_config(db, moi, corps)
 
 
 def creer_client(db, moi, corps):

@@ -162,6 +162,14 @@ namespace CSharp_CarmeraDll
             btnRefresh.Click += async (s, e) => { LoaderManager.ShowLoader(this, "Actualisation"); try { await ChargerUtilisateurs(); } finally { LoaderManager.HideLoader(); } };
 
             dgvUsers.SelectionChanged += (s, e) => MettreAJourBoutonToggle();
+            // Colonnes générées à l'affichage de l'onglet : masquage une fois la liaison faite
+            dgvUsers.DataBindingComplete += (s, e) =>
+            {
+                if (!IsSuperAdmin && dgvUsers.Columns.Contains("societe"))
+                {
+                    dgvUsers.Columns["societe"].Visible = false;
+                }
+            };
 
             pnlBtns.Controls.AddRange(new Control[] { btnAdd, _btnToggleUser, btnDel, btnReset, btnRefresh });
             tabUsers.Controls.Add(dgvUsers);
@@ -173,10 +181,6 @@ namespace CSharp_CarmeraDll
             try
             {
                 dgvUsers.DataSource = await ApiService.GetUtilisateursDataTableAsync();
-                if (!IsSuperAdmin && dgvUsers.Columns.Contains("societe"))
-                {
-                    dgvUsers.Columns["societe"].Visible = false;
-                }
             }
             catch (Exception ex) { MessageBox.Show("Erreur chargement utilisateurs : " + ex.Message); }
         }

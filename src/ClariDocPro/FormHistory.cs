@@ -71,6 +71,7 @@ namespace CSharp_CarmeraDll
             };
             this.Controls.Add(splitContainer);
             splitContainer.BringToFront(); // Ensure it is below header but visible!
+            splitContainer.SplitterDistance = 300; // Une fois ancré à la taille de la fenêtre
 
             // --- TREEVIEW (GAUCHE) ---
             tvFolders = new TreeView { 
@@ -242,6 +243,7 @@ namespace CSharp_CarmeraDll
                 var listeGlobale = await ApiService.GetFichiersAsync();
                 DataTable listeFiltree = listeGlobale.Clone();
                 bool dbModified = false;
+                var surServeur = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                 // 2. Fetch actually existing files on the FTP server in this specific path
                 if (_ctx.EstConnecteFtp)
@@ -252,6 +254,7 @@ namespace CSharp_CarmeraDll
                         foreach (var ftpFile in fichiersFtp)
                         {
                             if (ftpFile.EstDossier) continue;
+                            surServeur.Add(ftpFile.Nom);
 
                             string expectedForFtpFile = "/" + (path.TrimEnd('/') + "/" + ftpFile.Nom).Replace("//", "/").TrimStart('/');
                             bool existeEnDB = false;
@@ -283,6 +286,7 @@ namespace CSharp_CarmeraDll
                     if (dbModified)
                     {
                         listeGlobale = await ApiService.GetFichiersAsync();
+                        listeFiltree = listeGlobale.Clone();
                     }
                 }
 
@@ -298,7 +302,7 @@ namespace CSharp_CarmeraDll
                             string nomFichier = row["nom_fichier"].ToString();
                             string expectedSuffix = "/" + (path.TrimEnd('/') + "/" + nomFichier).Replace("//", "/").TrimStart('/');
 
-                            if (cheminFtp.EndsWith(expectedSuffix, StringComparison.OrdinalIgnoreCase))
+                            if (cheminFtp.EndsWith(expectedSuffix, StringComparison.OrdinalIgnoreCase) && (!_ctx.EstConnecteFtp || surServeur.Contains(nomFichier)))
                             {
                                 listeFiltree.ImportRow(row);
                             }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using ClariDocPro.Models;
 using FluentFTP;
@@ -27,6 +28,7 @@ namespace ClariDocPro.Services
     {
         private readonly SessionUtilisateur _session;
         private AsyncFtpClient _client;
+        private readonly SemaphoreSlim _verrou = new SemaphoreSlim(1, 1);
 
         public bool EstConnecte => _client?.IsConnected ?? false;
 
@@ -68,68 +70,59 @@ namespace ClariDocPro.Services
             return (await ListerContenusAsync(path)).Where(e => e.EstDossier).Select(e => e.Nom).ToList();
         }
 
-        public async Task<List<ElementFtp>> ListerContenusAsync(string path)
+        public Task<List<ElementFtp>> ListerContenusAsync(string path)
         {
-            var elements = new List<ElementFtp>();
-            foreach (var item in await _client.GetListing(Resoudre(path)))
+            return ExecuterAsync(async () => (await _client.GetListing(Resoudre(path))).Select(item => new ElementFtp
             {
-                elements.Add(new ElementFtp
-                {
-                    Nom = item.Name,
-                    EstDossier = item.Type == FtpObjectType.Directory,
-                    Taille = item.Size,
-                    CheminFtp = path.TrimEnd('/') + "/" + item.Name
-                });
-            }
-            return elements;
+                Nom = item.Name,
+                EstDossier = item.Type == FtpObjectType.Directory,
+                Taille = item.Size,
+                CheminFtp = path.TrimEnd('/') + "/" + item.Name
+            }).ToList(), new List<ElementFtp>());
         }
 
-        public async Task<string> DownloadFichierAsync(string remotePath, string localDir)
+        public Task<string> DownloadFichierAsync(string remotePath, string localDir)
         {
-            try
-            {
-                string localPath = Path.Combine(localDir, Path.GetFileName(remotePath));
-                var statut = await _client.DownloadFile(localPath, Resoudre(remotePath), FtpLocalExists.Overwrite);
-                return statut == FtpStatus.Success ? localPath : null;
-            }
-            catch { return null; }
+            string localPath = Path.Combine(localDir, Path.GetFileName(remotePath));
+            return ExecuterAsync(async () => await _client.DownloadFile(localPath, Resoudre(remotePath), FtpLocalExists.Overwrite) == FtpStatus.Success ? localPath : null, null);
         }
 
-        public async Task<bool> UploadFichierAsync(string localPath, string remotePath)
+        public Task<bool> UploadFichierAsync(string localPath, string remotePath)
         {
-            try
-            {
-                var statut = await _client.UploadFile(localPath, Resoudre(remotePath), FtpRemoteExists.Overwrite, true);
-                return statut == FtpStatus.Success;
-            }
-            catch { return false; }
+            return ExecuterAsync(async () => await _client.UploadFile(localPath, Resoudre(remotePath), FtpRemoteExists.Overwrite, true) == FtpStatus.Success, false);
         }
 
-        public async Task<bool> CreerDossierAsync(string path)
+        public Task<bool> CreerDossierAsync(string path)
         {
-            try { return await _client.CreateDirectory(Resoudre(path)); }
-            catch { return false; }
+            return ExecuterAsync(() => _client.CreateDirectory(Resoudre(path)), false);
         }
 
-        public async Task<bool> RenommerAsync(string oldPath, string newPath)
+        public Task<bool> RenommerAsync(string oldPath, string newPath)
         {
-            try
-            {
-                await _client.Rename(Resoudre(oldPath), Resoudre(newPath));
-                return true;
-            }
-            catch { return false; }
+            return ExecuterAsync(async () => { await _client.Rename(Resoudre(oldPath), Resoudre(newPath)); return true; }, false);
         }
 
-        public async Task<bool> SupprimerAsync(string path, bool isDirectory)
+        public Task<bool> SupprimerAsync(string path, bool isDirectory)
         {
-            try
+            return ExecuterAsync(async () =>
             {
                 if (isDirectory) await _client.DeleteDirectory(Resoudre(path));
                 else await _client.DeleteFile(Resoudre(path));
                 return true;
+            }, false);
+        }
+
+        // Une seule connexion de contrôle : les opérations passent l'une après l'autre
+        private async Task<T> ExecuterAsync<T>(Func<Task<T>> operation, T siEchec)
+        {
+            await _verrou.WaitAsync();
+            try { return await operation(); }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Debug.WriteLine($"Erreur FTP : {ex.Message}");
+                return siEchec;
             }
-            catch { return false; }
+            finally { _verrou.Release(); }
         }
 
         private string Resoudre(string path)

@@ -50,7 +50,7 @@ namespace ClariDocPro.Tests
             throw new Exception($"{programme} {arguments} n'écoute pas sur {port}");
         }
 
-        // Base locale neuve beside the exe, le dossier de travail étant celui du programme
+        // Base locale neuve à côté de l'exe, le dossier de travail étant celui du programme
         public static AppContext NouveauContexte()
         {
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;

@@ -141,6 +141,7 @@ namespace CSharp_CarmeraDll
             }
             catch (Exception ex)
             {
+                LoaderManager.HideLoader();
                 lblErreur.Text = "Erreur fatale de connexion au réseau.";
                 MessageBox.Show(ex.Message, "Erreur Réseau", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }

@@ -1,4 +1,6 @@
 using System;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using ClariDocPro.Core;
 using ClariDocPro.Models;
@@ -22,6 +24,13 @@ namespace ClariDocPro.Tests
                 Assert.Equal(StatutLicence.ERREUR_RESEAU, r.StatutLicence);
                 Assert.StartsWith("Erreur de connexion au serveur API.", r.MessageLicence);
             }
+        }
+
+        [Fact]
+        public void PointDEntree_FilSTA()
+        {
+            // Fenêtres, presse-papiers et boîtes de fichiers du programme exigent que Main tourne sur un fil STA
+            Assert.NotNull(typeof(FormLogin).Assembly.EntryPoint.GetCustomAttribute<STAThreadAttribute>());
         }
 
         [Fact]
@@ -70,6 +79,16 @@ namespace ClariDocPro.Tests
                 // Le jeton part avec l'appel suivant : seuls les utilisateurs de la société reviennent
                 Assert.Equal(2, Banc.Attendre(() => ApiService.GetUtilisateursDataTableAsync()).Rows.Count);
             }
+        }
+
+        [Fact]
+        public void EcranDeChargement_RefermeSitotOuvert()
+        {
+            // Réponse immédiate : l'écran est refermé avant même d'avoir été dessiné, son fil se termine
+            LoaderManager.ShowLoader(null, "Authentification sécurisée en cours");
+            LoaderManager.HideLoader();
+            var chargement = (Thread)typeof(LoaderManager).GetField("loaderThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.True(chargement.Join(5000));
         }
 
         [Fact]

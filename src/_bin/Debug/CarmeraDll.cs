@@ -47,9 +47,11 @@ namespace CSharp_CarmeraDll
         {
             HideLoader();
             Rectangle parentBounds = parent != null ? parent.Bounds : Rectangle.Empty;
+            var affiche = new ManualResetEvent(false);
             loaderThread = new Thread(() => {
                 loaderForm = new FormLoader(message);
                 loaderForm.TopMost = true;
+                loaderForm.Shown += (s, e) => affiche.Set();
                 if (parentBounds != Rectangle.Empty) {
                     loaderForm.StartPosition = FormStartPosition.Manual;
                     loaderForm.Location = new Point(parentBounds.X + (parentBounds.Width - loaderForm.Width)/2, parentBounds.Y + (parentBounds.Height - loaderForm.Height)/2);
@@ -57,6 +59,7 @@ namespace CSharp_CarmeraDll
                 Application.Run(loaderForm);
             });
             loaderThread.SetApartmentState(ApartmentState.STA); loaderThread.IsBackground = true; loaderThread.Start();
+            affiche.WaitOne(); // HideLoader ne peut fermer la fenêtre qu'une fois celle-ci créée
         }
         public static void HideLoader()
         {
@@ -195,7 +198,7 @@ namespace CSharp_CarmeraDll
         private static extern int bOCRImage(string ImagePathName, short iLanguageType, short iFileType, string filePathName);
 
         [STAThread]
-        static async Task Main(string[] args)
+        static void Main(string[] args)
         {
             // MODE WORKER OCR ISOLÉ (Lancé en sous-processus)
             if (args.Length >= 3 && args[0] == "--ocr")
@@ -218,7 +221,7 @@ namespace CSharp_CarmeraDll
             {
                 using (var ctx = new ClariDocPro.AppContext(null, codeClient))
                 {
-                    var demarrage = await ctx.DemarrerAsync();
+                    var demarrage = ctx.DemarrerAsync().GetAwaiter().GetResult();
 
                     if (!demarrage.PeutOuvrir)
                     {

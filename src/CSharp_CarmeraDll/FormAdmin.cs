@@ -378,7 +378,7 @@ namespace CSharp_CarmeraDll
             {
                 try
                 {
-                    await ApiService.SupprimerUtilisateurAsync(id);
+                    if (!await ApiService.SupprimerUtilisateurAsync(id)) throw new Exception("Erreur lors de la suppression de l'utilisateur.");
                     await ChargerUtilisateurs();
                     MessageBox.Show("Utilisateur supprimé avec succès.");
                 }
@@ -397,8 +397,9 @@ namespace CSharp_CarmeraDll
 
             if (!string.IsNullOrWhiteSpace(nouveauMdp))
             {
-                await ApiService.ResetMotDePasseAsync(id, nouveauMdp);
-                MessageBox.Show("Mot de passe réinitialisé.", "Succès", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                if (await ApiService.ResetMotDePasseAsync(id, nouveauMdp))
+                    MessageBox.Show("Mot de passe réinitialisé.", "Succès", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                else MessageBox.Show("Erreur lors de la réinitialisation du mot de passe.", "Erreur", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -874,9 +875,9 @@ namespace CSharp_CarmeraDll
         private async System.Threading.Tasks.Task ChargerStats()
         {
             currentStats = await ApiService.GetDashboardStatsAsync();
-            lblStatScansToday.Text = currentStats.TotalFiles.ToString();
-            lblStatScansMonth.Text = currentStats.TotalSpaceStr.ToString();
-            lblStatUsers.Text = currentStats.TotalUsers.ToString();
+            lblStatScansToday.Text = currentStats.ScansAujourdhui.ToString();
+            lblStatScansMonth.Text = currentStats.ScansMois.ToString();
+            lblStatUsers.Text = currentStats.UtilisateursActifs.ToString();
             if (IsSuperAdmin && lblStatClients != null) lblStatClients.Text = "-";
 
             if (IsSuperAdmin && pnlAlerts != null && currentStats != null)
@@ -1072,6 +1073,7 @@ namespace CSharp_CarmeraDll
                         
                         // 1. Créer la société
                         int newClientId = await ApiService.AjouterClientAsync(txtNom.Text.Trim(), txtCode.Text.Trim().ToUpper(), dateFin, (int)numPostes.Value);
+                        if (newClientId == 0) throw new Exception("Erreur lors de la création de la société.");
                         
                         // 2. Créer l'admin rattaché
                         await ApiService.AjouterUtilisateurAsync(txtAdminNom.Text.Trim(), txtAdminEmail.Text.Trim(), txtAdminPass.Text, "admin", newClientId);
@@ -1152,7 +1154,7 @@ namespace CSharp_CarmeraDll
             {
                 try
                 {
-                    await ApiService.SupprimerClientAsync(id);
+                    if (!await ApiService.SupprimerClientAsync(id)) throw new Exception("Erreur lors de la suppression de la société.");
                     await ChargerClients();
                     await ChargerUtilisateurs();
                     MessageBox.Show("Société supprimée avec succès.");

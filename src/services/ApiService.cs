@@ -519,12 +519,27 @@ namespace ClariDocPro.Services
                 
                 int filesCount = fichiers?.Rows.Count ?? 0;
                 long totalSize = 0;
+                int scansAujourdhui = 0, scansMois = 0;
                 if (fichiers != null)
                 {
                     foreach (DataRow row in fichiers.Rows)
                     {
                         if (row["taille_octets"] != DBNull.Value)
                             totalSize += Convert.ToInt64(row["taille_octets"]);
+                        if (row["created_at"] != DBNull.Value)
+                        {
+                            DateTime dateFich = Convert.ToDateTime(row["created_at"]);
+                            if (dateFich.Date == DateTime.Today) scansAujourdhui++;
+                            if (dateFich.Year == DateTime.Today.Year && dateFich.Month == DateTime.Today.Month) scansMois++;
+                        }
+                    }
+                }
+                int usersActifs = 0;
+                if (users != null && users.Columns.Contains("is_active"))
+                {
+                    foreach (DataRow u in users.Rows)
+                    {
+                        if (u["is_active"] is bool actif && actif) usersActifs++;
                     }
                 }
 
@@ -555,13 +570,16 @@ namespace ClariDocPro.Services
                     TotalUsers = users?.Rows.Count ?? 0,
                     TotalFiles = filesCount,
                     TotalSpaceStr = (totalSize / 1048576.0).ToString("0.00") + " MB",
+                    ScansAujourdhui = scansAujourdhui,
+                    ScansMois = scansMois,
+                    UtilisateursActifs = usersActifs,
                     LastUpload = DateTime.Now.ToString("dd/MM/yyyy HH:mm"),
                     Historique7Jours = dtHist
                 };
             }
             catch
             {
-                return new { TotalUsers = 0, TotalFiles = 0, TotalSpaceStr = "0 MB", LastUpload = "-", Historique7Jours = new DataTable() };
+                return new { TotalUsers = 0, TotalFiles = 0, TotalSpaceStr = "0 MB", ScansAujourdhui = 0, ScansMois = 0, UtilisateursActifs = 0, LastUpload = "-", Historique7Jours = new DataTable() };
             }
         }
     }

@@ -1,9 +1,11 @@
 using System;
 using System.Data;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using ClariDocPro.Services;
 using CSharp_CarmeraDll;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace ClariDocPro.Tests
@@ -13,6 +15,8 @@ namespace ClariDocPro.Tests
         static DataRow Ligne(DataTable table, string colonne, object valeur) => table.Rows.Cast<DataRow>().SingleOrDefault(r => r[colonne].ToString() == valeur.ToString());
 
         static void Connecter(string utilisateur, string motDePasse) => Assert.True(Banc.Attendre(() => ApiService.LoginAsync(utilisateur, motDePasse)).Succes);
+
+        static Button Bouton(FormAdmin f, string onglet, string texte) => Banc.Champ<TabPage>(f, onglet).Controls.OfType<Panel>().Single().Controls.OfType<Button>().Single(b => b.Text.Contains(texte));
 
         [Fact]
         public void TableauDeBord_CartesEtActiviteDuJour()
@@ -31,6 +35,83 @@ namespace ClariDocPro.Tests
                 Assert.Equal(7, jours.Rows.Count);
                 Assert.Equal(DateTime.Today, jours.Rows[6]["jour"]);
                 Assert.Equal(2, jours.Rows[6]["nb"]);
+            }
+        }
+
+        [Fact]
+        public void TableauDeBord_CartesDuJourDuMoisEtUtilisateursActifs()
+        {
+            // Un scan d'un mois passé s'ajoute aux données de départ du serveur
+            var donnees = JObject.Parse(File.ReadAllText(Path.Combine(Banc.Racine, "stubs", "api_data.json")));
+            ((JArray)donnees["fichiers"]).Add(JObject.FromObject(new { id = 1, nom_fichier = "ancien.jpg", type_fichier = "jpg", taille_octets = 10, statut_upload = "VALIDE", chemin_ftp = "/DEMO/ancien.jpg", created_at = "2020-01-15T10:00:00", client = 1 }));
+            string chemin = Path.GetTempFileName();
+            File.WriteAllText(chemin, donnees.ToString());
+            using (new ServeurApi(chemin))
+            using (var ctx = Banc.Connecter("admin", "Admin2026!"))
+            {
+                Banc.Attendre(() => ApiService.EnregistrerFichierAsync("a.jpg", "jpg", 10, "VALIDE", "/DEMO/a.jpg"));
+                Banc.Attendre(() => ApiService.EnregistrerFichierAsync("b.txt", "txt", 10, "VALIDE", "/DEMO/b.txt"));
+                Assert.True(Banc.Attendre(() => ApiService.ModifierStatutUtilisateurAsync(3, false)));
+                Banc.ContexteUi();
+                using (var f = new FormAdmin(ctx))
+                {
+                    f.Show();
+                    var aujourdhui = Banc.Champ<Label>(f, "lblStatScansToday");
+                    Assert.True(Banc.Pomper(() => aujourdhui.Text != "0"));
+                    Assert.Equal("2", aujourdhui.Text);
+                    Assert.Equal("2", Banc.Champ<Label>(f, "lblStatScansMonth").Text);
+                    Assert.Equal("1", Banc.Champ<Label>(f, "lblStatUsers").Text);
+                }
+            }
+            File.Delete(chemin);
+        }
+
+        [Fact]
+        public void FormAdmin_EchecsDeLApi_JamaisAnnoncesReussis()
+        {
+            using (new ServeurApi())
+            using (var ctx = Banc.Connecter("superadmin", "Super2026!"))
+            {
+                Banc.ContexteUi();
+                using (var f = new FormAdmin(ctx))
+                {
+                    f.Show();
+                    // Société au code déjà pris : ni administrateur sans société, ni « Succès »
+                    using (var dialogues = new Dialogues(d =>
+                    {
+                        var saisies = d.Controls.OfType<TextBox>().ToArray();
+                        if (saisies.Length != 5) return;
+                        saisies[0].Text = "Cabinet Bis"; saisies[1].Text = "demo"; saisies[2].Text = "Luc Bis"; saisies[3].Text = "luc@bis.example"; saisies[4].Text = "Luc2026!";
+                        d.DialogResult = DialogResult.OK;
+                    }))
+                    {
+                        Banc.Champ<TabControl>(f, "tabAdmin").SelectedTab = Banc.Champ<TabPage>(f, "tabClients");
+                        Bouton(f, "tabClients", "Nouvelle Société").PerformClick();
+                        Assert.True(Banc.Pomper(() => dialogues.Titres.Count == 2), string.Join(" | ", dialogues.Titres));
+                        Assert.NotEqual("Succès", dialogues.Titres[1]);
+                    }
+                    Assert.Null(Ligne(Banc.Attendre(() => ApiService.GetUtilisateursDataTableAsync()), "username", "luc@bis.example"));
+
+                    // Nouveau mot de passe d'un compte supprimé entre-temps : l'erreur est affichée
+                    var utilisateurs = Banc.Champ<DataGridView>(f, "dgvUsers");
+                    Banc.Champ<TabControl>(f, "tabAdmin").SelectedTab = Banc.Champ<TabPage>(f, "tabUsers");
+                    Assert.True(Banc.Pomper(() => utilisateurs.Rows.Count == 3));
+                    utilisateurs.ClearSelection();
+                    utilisateurs.Rows.Cast<DataGridViewRow>().Single(r => r.Cells["username"].Value.ToString() == "utilisateur").Selected = true;
+                    Assert.True(Banc.Attendre(() => ApiService.SupprimerUtilisateurAsync(3)));
+                    using (var dialogues = new Dialogues(d =>
+                    {
+                        var saisie = d.Controls.OfType<TextBox>().SingleOrDefault();
+                        if (saisie == null) return;
+                        saisie.Text = "Nouveau2026";
+                        d.DialogResult = DialogResult.OK;
+                    }))
+                    {
+                        Bouton(f, "tabUsers", "Reset").PerformClick();
+                        Assert.True(Banc.Pomper(() => dialogues.Titres.Count == 2), string.Join(" | ", dialogues.Titres));
+                        Assert.Equal("Erreur", dialogues.Titres[1]);
+                    }
+                }
             }
         }
 

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -157,15 +159,40 @@ namespace ClariDocPro.Tests
     {
         private readonly Process _process;
 
-        public ServeurApi()
+        public ServeurApi(string donnees = null)
         {
             int port = Banc.PortLibre();
-            _process = Banc.Lancer("python3", $"\"{Path.Combine(Banc.Racine, "stubs", "api_server.py")}\" --port {port}", port);
+            string data = donnees == null ? "" : $" --data \"{donnees}\"";
+            _process = Banc.Lancer("python3", $"\"{Path.Combine(Banc.Racine, "stubs", "api_server.py")}\" --port {port}{data}", port);
             ApiService.BaseUrl = $"http://127.0.0.1:{port}/api";
             ApiService.Token = null;
         }
 
         public void Dispose() => _process.Kill();
+    }
+
+    /// <summary>Les dialogues modaux ouverts pendant le test : titre noté, réponse donnée (sinon fermés), sans attendre l'utilisateur.</summary>
+    sealed class Dialogues : IDisposable
+    {
+        public readonly List<string> Titres = new List<string>();
+        private readonly System.Windows.Forms.Timer _minuterie = new System.Windows.Forms.Timer { Interval = 50 };
+
+        public Dialogues(Action<Form> repondre = null)
+        {
+            _minuterie.Tick += (s, e) =>
+            {
+                foreach (var f in Application.OpenForms.OfType<Form>().ToList())
+                {
+                    if (!f.Modal || !f.Visible) continue;
+                    Titres.Add(f.Text);
+                    repondre?.Invoke(f);
+                    if (f.DialogResult == DialogResult.None) f.Close();
+                }
+            };
+            _minuterie.Start();
+        }
+
+        public void Dispose() => _minuterie.Dispose();
     }
 
     /// <summary>Le serveur FTP de Debian (pyftpdlib) sur un port, dans un dossier temporaire.</summary>

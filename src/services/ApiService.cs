@@ -535,7 +535,7 @@ namespace ClariDocPro.Services
                     }
                 }
                 int usersActifs = 0;
-                if (users != null && users.Columns.Contains("is_active"))
+                if (users != null)
                 {
                     foreach (DataRow u in users.Rows)
                     {

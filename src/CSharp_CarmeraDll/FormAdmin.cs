@@ -17,7 +17,7 @@ namespace CSharp_CarmeraDll
 
         // Composants utilisateurs
         private DataGridView dgvUsers;
-        private Button _btnToggleUser; // Nouveau bouton dynamique
+        private Button _btnToggleUser; // Désactiver / réactiver l'utilisateur choisi
         // Composants logs fichiers
         private DataGridView dgvLogs;
         // Composants logs connexions
@@ -434,9 +434,9 @@ namespace CSharp_CarmeraDll
             btnRefresh.Location = new Point(8, 10);
             btnRefresh.Click += async (s, e) => { LoaderManager.ShowLoader(this, "Analyse des logs"); try { await ChargerLogs(); } finally { LoaderManager.HideLoader(); } };
 
-            var btnClear = CreerBouton("💾  Exporter (Excel)", Color.FromArgb(241, 239, 232), Color.FromArgb(68, 68, 65));
-            btnClear.Location = new Point(178, 10);
-            btnClear.Click += (s, e) => ExporterDgvVersCsv(dgvLogs, "Rapport_Scans_" + DateTime.Now.ToString("yyyyMMdd"));
+            var btnExport = CreerBouton("💾  Exporter (Excel)", Color.FromArgb(241, 239, 232), Color.FromArgb(68, 68, 65));
+            btnExport.Location = new Point(178, 10);
+            btnExport.Click += (s, e) => ExporterDgvVersCsv(dgvLogs, "Rapport_Scans_" + DateTime.Now.ToString("yyyyMMdd"));
 
             var lblInfo = new Label
             {
@@ -448,7 +448,7 @@ namespace CSharp_CarmeraDll
             };
 
             pnlBtns.Controls.Add(btnRefresh);
-            pnlBtns.Controls.Add(btnClear);
+            pnlBtns.Controls.Add(btnExport);
             pnlBtns.Controls.Add(lblInfo);
 
             tabLogs.Controls.Add(dgvLogs);
@@ -505,9 +505,9 @@ namespace CSharp_CarmeraDll
             btnRefresh.Location = new Point(8, 10);
             btnRefresh.Click += async (s, e) => { LoaderManager.ShowLoader(this, "Chargement historique"); try { await ChargerLogsConnexions(); } finally { LoaderManager.HideLoader(); } };
 
-            var btnVider = CreerBouton("💾  Exporter (Excel)", Color.FromArgb(241, 239, 232), Color.FromArgb(68, 68, 65));
-            btnVider.Location = new Point(178, 10);
-            btnVider.Click += (s, e) => ExporterDgvVersCsv(dgvConnexions, "Rapport_Connexions_" + DateTime.Now.ToString("yyyyMMdd"));
+            var btnExport = CreerBouton("💾  Exporter (Excel)", Color.FromArgb(241, 239, 232), Color.FromArgb(68, 68, 65));
+            btnExport.Location = new Point(178, 10);
+            btnExport.Click += (s, e) => ExporterDgvVersCsv(dgvConnexions, "Rapport_Connexions_" + DateTime.Now.ToString("yyyyMMdd"));
 
             var lblInfo = new Label
             {
@@ -519,7 +519,7 @@ namespace CSharp_CarmeraDll
             };
 
             pnlBtns.Controls.Add(btnRefresh);
-            pnlBtns.Controls.Add(btnVider);
+            pnlBtns.Controls.Add(btnExport);
             pnlBtns.Controls.Add(lblInfo);
 
             tabConnexions.Controls.Add(dgvConnexions);

@@ -85,7 +85,7 @@ namespace CSharp_CarmeraDll
 
             // --- Boutons Bas (Valider/Reprendre) ---
             btnValidate = new Button { 
-                Text = "✔ Valider", Width = 120, Height = 40, Left = ClientSize.Width - 140 - 250, Top = 10, 
+                Text = "✔ Valider", Width = 120, Height = 40, Left = ClientSize.Width - 140 - pnlRight.Width, Top = 10, 
                 BackColor = ThemeManager.ClairiBlue, ForeColor = Color.White, FlatStyle = FlatStyle.Flat,
                 Font = ThemeManager.GetFont(10, FontStyle.Bold)
             };

@@ -12,7 +12,7 @@ using Newtonsoft.Json;
 namespace CSharp_CarmeraDll
 {
     // =========================================================================
-    // 1. UI & THEME (Indispensable pour Form1)
+    // Fenêtres communes et thème
     // =========================================================================
     public class FormLoader : Form
     {
@@ -83,16 +83,16 @@ namespace CSharp_CarmeraDll
         {
             this.Text = "Mon Profil - ClairiDoc Pro"; this.Size = new Size(350, 320); this.StartPosition = FormStartPosition.CenterParent;
             this.FormBorderStyle = FormBorderStyle.FixedDialog; this.BackColor = ThemeManager.Background;
-            Label lbl = new Label { Text = "Modifier mon profil", Font = ThemeManager.GetFont(12, FontStyle.Bold), Location = new Point(20, 20), Size = new Size(300, 25), ForeColor = ThemeManager.ClairiBlue };
-            Label l1 = new Label { Text = "Nom complet :", Font = ThemeManager.GetFont(9, FontStyle.Regular), Location = new Point(20, 60), Size = new Size(300, 18) };
+            Label lblTitre = new Label { Text = "Modifier mon profil", Font = ThemeManager.GetFont(12, FontStyle.Bold), Location = new Point(20, 20), Size = new Size(300, 25), ForeColor = ThemeManager.ClairiBlue };
+            Label lblNom = new Label { Text = "Nom complet :", Font = ThemeManager.GetFont(9, FontStyle.Regular), Location = new Point(20, 60), Size = new Size(300, 18) };
             txtNom = new TextBox { Font = ThemeManager.GetFont(9, FontStyle.Regular), Location = new Point(20, 80), Size = new Size(290, 26), Text = _ctx.Session.Nom };
-            Label l2 = new Label { Text = "Username / Login :", Font = ThemeManager.GetFont(9, FontStyle.Regular), Location = new Point(20, 120), Size = new Size(300, 18) };
+            Label lblEmail = new Label { Text = "Username / Login :", Font = ThemeManager.GetFont(9, FontStyle.Regular), Location = new Point(20, 120), Size = new Size(300, 18) };
             txtEmail = new TextBox { Font = ThemeManager.GetFont(9, FontStyle.Regular), Location = new Point(20, 140), Size = new Size(290, 26), Text = _ctx.Session.Email };
-            Label l3 = new Label { Text = "Nouveau mot de passe (si inchangé, laisser vide) :", Font = ThemeManager.GetFont(8, FontStyle.Regular), Location = new Point(20, 180), Size = new Size(300, 18) };
+            Label lblMdp = new Label { Text = "Nouveau mot de passe (si inchangé, laisser vide) :", Font = ThemeManager.GetFont(8, FontStyle.Regular), Location = new Point(20, 180), Size = new Size(300, 18) };
             txtMdp = new TextBox { Font = ThemeManager.GetFont(9, FontStyle.Regular), Location = new Point(20, 200), Size = new Size(290, 26), PasswordChar = '●' };
             btnEnregistrer = new Button { Text = "Enregistrer les modifications", Font = ThemeManager.GetFont(9, FontStyle.Bold), Location = new Point(20, 240), Size = new Size(290, 36), BackColor = ThemeManager.ClairiBlue, ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
             btnEnregistrer.Click += BtnEnregistrer_Click;
-            this.Controls.AddRange(new Control[] { lbl, l1, txtNom, l2, txtEmail, l3, txtMdp, btnEnregistrer });
+            this.Controls.AddRange(new Control[] { lblTitre, lblNom, txtNom, lblEmail, txtEmail, lblMdp, txtMdp, btnEnregistrer });
         }
         private async void BtnEnregistrer_Click(object sender, EventArgs e)
         {
@@ -184,7 +184,7 @@ namespace CSharp_CarmeraDll
     }
 
     // =========================================================================
-    // 2. POINT D'ENTRÉE (INTÉGRATION NÉCESSAIRE POUR FORM1)
+    // Point d'entrée
     // =========================================================================
     static class Program
     {

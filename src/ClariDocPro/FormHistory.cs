@@ -85,13 +85,13 @@ namespace CSharp_CarmeraDll
             splitContainer.Panel1.Controls.Add(tvFolders);
 
             // Context Menu for TreeView
-            var ctxMenu1 = new ContextMenuStrip();
+            var ctxMenuFolder = new ContextMenuStrip();
             var menuNewFolder = new ToolStripMenuItem("📁 Nouveau dossier", null, CtxMenuFolder_NewFolder_Click);
             var menuRenameFolder = new ToolStripMenuItem("✏️ Renommer", null, CtxMenuFolder_Rename_Click);
             var menuDeleteFolder = new ToolStripMenuItem("🗑️ Supprimer", null, CtxMenuFolder_Delete_Click);
-            ctxMenu1.Items.AddRange(new ToolStripItem[] { menuNewFolder, menuRenameFolder, menuDeleteFolder });
-            tvFolders.ContextMenuStrip = ctxMenu1;
-            ctxMenu1.Opening += CtxMenuFolder_Opening;
+            ctxMenuFolder.Items.AddRange(new ToolStripItem[] { menuNewFolder, menuRenameFolder, menuDeleteFolder });
+            tvFolders.ContextMenuStrip = ctxMenuFolder;
+            ctxMenuFolder.Opening += CtxMenuFolder_Opening;
 
             // --- DATAGRID ET BARRE D'ACTIONS (DROITE) ---
             Panel mainContentPanel = new Panel { Dock = DockStyle.Fill };
@@ -140,12 +140,12 @@ namespace CSharp_CarmeraDll
             dgvFiles.BringToFront();
 
             // Context Menu for DataGridView
-            var ctxMenu2 = new ContextMenuStrip();
+            var ctxMenuFile = new ContextMenuStrip();
             var menuRenameFile = new ToolStripMenuItem("✏️ Renommer", null, CtxMenuFile_Rename_Click);
             var menuDeleteFile = new ToolStripMenuItem("🗑️ Supprimer", null, CtxMenuFile_Delete_Click);
-            ctxMenu2.Items.AddRange(new ToolStripItem[] { menuRenameFile, menuDeleteFile });
-            dgvFiles.ContextMenuStrip = ctxMenu2;
-            ctxMenu2.Opening += CtxMenuFile_Opening;
+            ctxMenuFile.Items.AddRange(new ToolStripItem[] { menuRenameFile, menuDeleteFile });
+            dgvFiles.ContextMenuStrip = ctxMenuFile;
+            ctxMenuFile.Opening += CtxMenuFile_Opening;
         }
 
         private void InitialiserIcones()
@@ -556,7 +556,7 @@ namespace CSharp_CarmeraDll
             }
         }
 
-        private string PromptInputDialog(string text, string placeholder = "")
+        private string PromptInputDialog(string text, string defaultValue = "")
         {
             Form prompt = new Form()
             {
@@ -567,7 +567,7 @@ namespace CSharp_CarmeraDll
                 MaximizeBox = false, MinimizeBox = false
             };
             Label textLabel = new Label() { Left = 20, Top = 20, Text = text, AutoSize = true };
-            TextBox inputBox = new TextBox() { Left = 20, Top = 50, Width = 340, Text = placeholder };
+            TextBox inputBox = new TextBox() { Left = 20, Top = 50, Width = 340, Text = defaultValue };
             Button confirmation = new Button() { Text = "Valider", Left = 260, Width = 100, Top = 85, DialogResult = DialogResult.OK, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(40, 167, 69), ForeColor = Color.White };
             Button cancel = new Button() { Text = "Annuler", Left = 150, Width = 100, Top = 85, DialogResult = DialogResult.Cancel, FlatStyle = FlatStyle.Flat, BackColor = Color.LightGray };
             

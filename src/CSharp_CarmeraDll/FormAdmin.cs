@@ -1193,7 +1193,7 @@ namespace CSharp_CarmeraDll
         }
         #endregion
 
-        #region Helpers Générics
+        #region Helpers génériques
         private void ExporterDgvVersCsv(DataGridView dgv, string nomParDefaut)
         {
             if (dgv.Rows.Count == 0) { MessageBox.Show("Il n'y a aucune donnée à exporter.", "Info", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }

@@ -251,6 +251,8 @@ ROUTES = [
 
 class Gestionnaire(BaseHTTPRequestHandler):
     db = None
+    # Persistent connections: under HTTP/1.0, Mono's HttpClient now and then reuses a connection the server has closed
+    protocol_version = 'HTTP/1.1'
 
     def traiter(self, methode):
         try:

@@ -135,6 +135,9 @@ namespace ClariDocPro.Tests
         // Les formulaires tournent sur le fil du test : contexte WinForms installé, messages pompés
         public static void ContexteUi() => SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 
+        // Avant de libérer le contexte : les opérations FTP lancées par un formulaire finissent sur le fil UI, pompé jusqu'à ce qu'elles aient rendu la connexion
+        public static bool FinOperationsFtp(AppContext ctx) => Pomper(() => Champ<SemaphoreSlim>(ctx.Ftp, "_verrou").CurrentCount == 1);
+
         public static bool Pomper(Func<bool> condition, int secondes = 20)
         {
             var fin = DateTime.Now.AddSeconds(secondes);

@@ -157,6 +157,7 @@ namespace ClariDocPro.Tests
                     Assert.Equal(DialogResult.OK, f.DialogResult);
                     Assert.Equal("/DEMO/Factures", f.SelectedPath);
                 }
+                Assert.True(Banc.FinOperationsFtp(ctx));
             }
         }
     }

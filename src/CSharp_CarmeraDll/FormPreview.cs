@@ -58,6 +58,7 @@ namespace CSharp_CarmeraDll
             catch (Exception ex)
             {
                 MessageBox.Show("Erreur au chargement de l'image: " + ex.Message);
+                this.Load += (s, e) => this.Close(); // Rien à retoucher ni à valider
             }
         }
 
@@ -126,9 +127,12 @@ namespace CSharp_CarmeraDll
             btnCropCancel = CreateSideButton("Annuler", 120, y);
             btnCropApply.Click += btnApplyCrop_Click; // Logique complexe dédiée
             btnCropCancel.Click += (s, e) => { 
+                currentWorkingBitmap.Dispose();
                 currentWorkingBitmap = (Bitmap)originalBitmap.Clone(); 
                 // Reset filtres
                 tbBrightness.Value=0; tbContrast.Value=0; tbSaturation.Value=10; 
+                lblBrightness.Text = "Luminosité : 0"; lblContrast.Text = "Contraste : 0"; lblSaturation.Text = "Saturation : 100";
+                cropRect = Rectangle.Empty;
                 UpdateImageColor();
             };
 
@@ -243,9 +247,11 @@ namespace CSharp_CarmeraDll
             Bitmap result = new Bitmap(source.Width, source.Height);
             using (Graphics g = Graphics.FromImage(result))
             {
-                ImageAttributes attr = new ImageAttributes();
-                attr.SetColorMatrix(cm);
-                g.DrawImage(source, new Rectangle(0, 0, result.Width, result.Height), 0, 0, source.Width, source.Height, GraphicsUnit.Pixel, attr);
+                using (ImageAttributes attr = new ImageAttributes())
+                {
+                    attr.SetColorMatrix(cm);
+                    g.DrawImage(source, new Rectangle(0, 0, result.Width, result.Height), 0, 0, source.Width, source.Height, GraphicsUnit.Pixel, attr);
+                }
             }
             return result;
         }
@@ -271,8 +277,8 @@ namespace CSharp_CarmeraDll
             if (cropRect.Width > 0 && cropRect.Height > 0)
             {
                 using (SolidBrush brush = new SolidBrush(Color.FromArgb(120, 0, 0, 0))) 
+                using (Region excludeRegion = new Region(pictureBoxPreview.ClientRectangle))
                 {
-                    Region excludeRegion = new Region(pictureBoxPreview.ClientRectangle);
                     excludeRegion.Exclude(cropRect);
                     e.Graphics.FillRegion(brush, excludeRegion);
                 }
@@ -338,7 +344,8 @@ namespace CSharp_CarmeraDll
             int h = (int)(screenRect.Height * scale);
 
             // Bornes
-            x = Math.Max(0, x); y = Math.Max(0, y);
+            if (x < 0) { w += x; x = 0; }
+            if (y < 0) { h += y; y = 0; }
             w = Math.Min(w, bmp.Width - x); h = Math.Min(h, bmp.Height - y);
 
             return new Rectangle(x, y, w, h);
@@ -348,10 +355,10 @@ namespace CSharp_CarmeraDll
         {
             if (originalBitmap != null) originalBitmap.Dispose();
             if (currentWorkingBitmap != null) currentWorkingBitmap.Dispose();
-            if (currentDisplayedBitmap != null && !IsValidated) 
+            if (currentDisplayedBitmap != null) 
                 currentDisplayedBitmap.Dispose(); // Nettoyage standard
             
-            // Note: ne pas dispose FinalBitmap car il est retourné au parent.
+            // Note: ne pas dispose FinalBitmap (copie de l'image affichée) car il est retourné au parent.
             
             base.OnFormClosing(e);
         }

@@ -36,7 +36,7 @@ namespace CSharp_CarmeraDll
             tmr.Start();
         }
         protected override void OnFormClosed(FormClosedEventArgs e) { tmr.Stop(); tmr.Dispose(); base.OnFormClosed(e); }
-        protected override void OnPaint(PaintEventArgs e) { base.OnPaint(e); e.Graphics.DrawRectangle(new Pen(Color.FromArgb(20, 100, 180), 2), 0, 0, Width - 1, Height - 1); }
+        protected override void OnPaint(PaintEventArgs e) { base.OnPaint(e); using (var pen = new Pen(Color.FromArgb(20, 100, 180), 2)) e.Graphics.DrawRectangle(pen, 0, 0, Width - 1, Height - 1); }
     }
 
     public static class LoaderManager

@@ -4,6 +4,7 @@ using System.Data.SQLite;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using ClariDocPro.Services;
 using CSharp_CarmeraDll;
@@ -59,6 +60,49 @@ namespace ClariDocPro.Tests
                 Assert.Equal(chemin, Banc.Attendre(() => ApiService.GetFichiersAsync()).Rows[0]["chemin_ftp"]);
                 Assert.True(Banc.Jusqua(() => Banc.Attendre(() => ApiService.GetLogsAsync()).Rows.Cast<DataRow>()
                     .Any(r => r["action"].ToString() == "SCAN_JPG" && r["nom_fichier"].ToString() == enAttente.NomFichier)));
+            }
+        }
+
+        static void Souris(FormPreview p, string gestionnaire, float x, float y) => typeof(FormPreview).GetMethod(gestionnaire, BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(p, new object[] { null, new MouseEventArgs(MouseButtons.Left, 1, (int)x, (int)y, 0) });
+
+        [Fact]
+        public void Apercu_AnnulerLeCadrage_CadrageDepuisLaMarge_ImageIllisible()
+        {
+            Banc.ContexteUi();
+            string chemin = Path.GetTempFileName();
+            Page("APERCU").Save(chemin, System.Drawing.Imaging.ImageFormat.Png);
+            using (var p = new FormPreview(chemin))
+            {
+                p.Show();
+                // Luminosité réglée, zone dessinée, puis « Annuler » : réglages, étiquettes et zone remis à zéro
+                var luminosite = Banc.Champ<TrackBar>(p, "tbBrightness");
+                luminosite.Value = 50;
+                typeof(TrackBar).GetMethod("OnScroll", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(luminosite, new object[] { EventArgs.Empty });
+                Assert.Equal("Luminosité : 50", Banc.Champ<Label>(p, "lblBrightness").Text);
+                Souris(p, "pictureBoxPreview_MouseDown", 100, 100);
+                Souris(p, "pictureBoxPreview_MouseUp", 300, 200);
+                Banc.Champ<Button>(p, "btnCropCancel").PerformClick();
+                Assert.Equal("Luminosité : 0", Banc.Champ<Label>(p, "lblBrightness").Text);
+                Assert.Equal(Rectangle.Empty, Banc.Champ<Rectangle>(p, "cropRect"));
+
+                // Zone commencée dans la marge au-dessus de l'image (1200 x 200, en mode Zoom) : seules ses 100 premières lignes sont gardées
+                var image = Banc.Champ<PictureBox>(p, "pictureBoxPreview");
+                float echelle = Math.Max(1200f / image.Width, 200f / image.Height), marge = (image.Height - 200 / echelle) / 2;
+                Souris(p, "pictureBoxPreview_MouseDown", 10, marge / 2);
+                Souris(p, "pictureBoxPreview_MouseUp", 300, marge + 100 / echelle);
+                Banc.Champ<Button>(p, "btnCropApply").PerformClick();
+                Assert.InRange(Banc.Champ<Bitmap>(p, "currentWorkingBitmap").Height, 98, 102);
+            }
+
+            // Image illisible : l'erreur est dite, puis l'aperçu se referme sans rien à valider
+            File.WriteAllText(chemin, "pas une image");
+            using (var dialogues = new Dialogues())
+            using (var p = new FormPreview(chemin))
+            {
+                p.Show();
+                Assert.False(p.Visible);
+                Assert.NotEmpty(dialogues.Titres);
             }
         }
 

@@ -702,8 +702,13 @@ namespace CSharp_CarmeraDll
                     txtFtpPass.Text = "********"; // On affiche des étoiles
                     txtFtpFingerprint.Text = conf.ftp_fingerprint?.ToString() ?? "";
                 }
+                else throw new Exception("le serveur n'a pas renvoyé la configuration.");
             }
-            catch { }
+            catch (Exception ex)
+            {
+                tabConfig.Enabled = false; // Des champs vides enregistrés écraseraient la configuration du serveur
+                MessageBox.Show("Erreur configuration : " + ex.Message);
+            }
         }
 
 #region Onglet Appareils
@@ -836,6 +841,7 @@ namespace CSharp_CarmeraDll
                     }
                 };
                 timerAboDashboard.Start();
+                this.FormClosed += (s, e) => timerAboDashboard.Dispose();
             }
 
             GroupBox grpAlertes = null;
@@ -862,7 +868,7 @@ namespace CSharp_CarmeraDll
         {
             var card = new Panel { Size = new Size(200, 100), BackColor = Color.White, Margin = new Padding(0, 0, 10, 10) };
             card.Paint += (s, e) => {
-                e.Graphics.DrawRectangle(new Pen(accent, 4), 0, 0, card.Width, card.Height);
+                using (var pen = new Pen(accent, 4)) e.Graphics.DrawRectangle(pen, 0, 0, card.Width, card.Height);
             };
             
             var lblTitle = new Label { Text = title, Location = new Point(10, 15), Size = new Size(180, 20), Font = new Font("Segoe UI", 9f), ForeColor=Color.Gray };
@@ -915,9 +921,14 @@ namespace CSharp_CarmeraDll
                 int barX = padding + (i * (barWidth + 10));
                 int barY = pnlChart.Height - padding - barH;
 
-                g.FillRectangle(new SolidBrush(Color.FromArgb(12, 68, 124)), barX, barY, barWidth, barH);
-                g.DrawString(jour.ToString("dd/MM"), new Font("Segoe UI", 7), Brushes.Gray, barX, pnlChart.Height - padding + 5);
-                g.DrawString(nb.ToString(), new Font("Segoe UI", 7, FontStyle.Bold), Brushes.Black, barX, barY - 15);
+                using (var brush = new SolidBrush(Color.FromArgb(12, 68, 124)))
+                using (var police = new Font("Segoe UI", 7))
+                using (var policeGras = new Font("Segoe UI", 7, FontStyle.Bold))
+                {
+                    g.FillRectangle(brush, barX, barY, barWidth, barH);
+                    g.DrawString(jour.ToString("dd/MM"), police, Brushes.Gray, barX, pnlChart.Height - padding + 5);
+                    g.DrawString(nb.ToString(), policeGras, Brushes.Black, barX, barY - 15);
+                }
             }
         }
         #endregion
@@ -1061,7 +1072,7 @@ namespace CSharp_CarmeraDll
 
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
-                    if (string.IsNullOrWhiteSpace(txtNom.Text) || string.IsNullOrWhiteSpace(txtCode.Text) || 
+                    if (string.IsNullOrWhiteSpace(txtNom.Text) || string.IsNullOrWhiteSpace(txtCode.Text) || string.IsNullOrWhiteSpace(txtAdminNom.Text) ||
                         string.IsNullOrWhiteSpace(txtAdminEmail.Text) || string.IsNullOrWhiteSpace(txtAdminPass.Text))
                     {
                         MessageBox.Show("Tous les champs sont obligatoires.", "Erreur", MessageBoxButtons.OK, MessageBoxIcon.Warning); return;

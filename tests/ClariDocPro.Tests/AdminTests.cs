@@ -18,6 +18,24 @@ namespace ClariDocPro.Tests
 
         static Button Bouton(FormAdmin f, string onglet, string texte) => Banc.Champ<TabPage>(f, onglet).Controls.OfType<Panel>().Single().Controls.OfType<Button>().Single(b => b.Text.Contains(texte));
 
+        // « Nouvelle Société » remplie (nom, code, administrateur, identifiant, mot de passe) : titres des deux dialogues ouverts
+        static System.Collections.Generic.List<string> NouvelleSociete(FormAdmin f, params string[] champs)
+        {
+            using (var dialogues = new Dialogues(d =>
+            {
+                var saisies = d.Controls.OfType<TextBox>().ToArray();
+                if (saisies.Length != 5) return;
+                for (int i = 0; i < 5; i++) saisies[i].Text = champs[i];
+                d.DialogResult = DialogResult.OK;
+            }))
+            {
+                Banc.Champ<TabControl>(f, "tabAdmin").SelectedTab = Banc.Champ<TabPage>(f, "tabClients");
+                Bouton(f, "tabClients", "Nouvelle Société").PerformClick();
+                Assert.True(Banc.Pomper(() => dialogues.Titres.Count == 2), string.Join(" | ", dialogues.Titres));
+                return dialogues.Titres;
+            }
+        }
+
         [Fact]
         public void TableauDeBord_CartesEtActiviteDuJour()
         {
@@ -56,6 +74,7 @@ namespace ClariDocPro.Tests
                 using (var f = new FormAdmin(ctx))
                 {
                     f.Show();
+                    Assert.True(Banc.FinChargement());
                     var aujourdhui = Banc.Champ<Label>(f, "lblStatScansToday");
                     Assert.True(Banc.Pomper(() => aujourdhui.Text != "0"));
                     Assert.Equal("2", aujourdhui.Text);
@@ -76,21 +95,13 @@ namespace ClariDocPro.Tests
                 using (var f = new FormAdmin(ctx))
                 {
                     f.Show();
+                    Assert.True(Banc.FinChargement());
                     // Société au code déjà pris : ni administrateur sans société, ni « Succès »
-                    using (var dialogues = new Dialogues(d =>
-                    {
-                        var saisies = d.Controls.OfType<TextBox>().ToArray();
-                        if (saisies.Length != 5) return;
-                        saisies[0].Text = "Cabinet Bis"; saisies[1].Text = "demo"; saisies[2].Text = "Luc Bis"; saisies[3].Text = "luc@bis.example"; saisies[4].Text = "Luc2026!";
-                        d.DialogResult = DialogResult.OK;
-                    }))
-                    {
-                        Banc.Champ<TabControl>(f, "tabAdmin").SelectedTab = Banc.Champ<TabPage>(f, "tabClients");
-                        Bouton(f, "tabClients", "Nouvelle Société").PerformClick();
-                        Assert.True(Banc.Pomper(() => dialogues.Titres.Count == 2), string.Join(" | ", dialogues.Titres));
-                        Assert.NotEqual("Succès", dialogues.Titres[1]);
-                    }
+                    Assert.NotEqual("Succès", NouvelleSociete(f, "Cabinet Bis", "demo", "Luc Bis", "luc@bis.example", "Luc2026!")[1]);
                     Assert.Null(Ligne(Banc.Attendre(() => ApiService.GetUtilisateursDataTableAsync()), "username", "luc@bis.example"));
+                    // Administrateur sans nom : refusé, aucune société créée
+                    Assert.Equal("Erreur", NouvelleSociete(f, "Cabinet Ter", "ter", "", "eve@ter.example", "Eve2026!")[1]);
+                    Assert.Null(Ligne(Banc.Attendre(() => ApiService.GetClientsAsync()), "code_client", "TER"));
 
                     // Nouveau mot de passe d'un compte supprimé entre-temps : l'erreur est affichée
                     var utilisateurs = Banc.Champ<DataGridView>(f, "dgvUsers");
@@ -112,6 +123,40 @@ namespace ClariDocPro.Tests
                         Assert.Equal("Erreur", dialogues.Titres[1]);
                     }
                 }
+            }
+        }
+
+        [Fact]
+        public void FormAdmin_ServeurInjoignableAuChargement_ErreursDitesConfigurationIntacte()
+        {
+            using (new ServeurApi())
+            using (var ctx = Banc.Connecter("admin", "Admin2026!"))
+            {
+                Assert.True(Banc.Attendre(() => ApiService.UpdateConfigFtpAsync("ftp.cabinet.example", "scan", "chiffre", "/Docs/", "")));
+                string api = ApiService.BaseUrl;
+                ApiService.BaseUrl = $"http://127.0.0.1:{Banc.PortLibre()}/api";
+                // Liste illisible : une erreur, pas une liste vide
+                Assert.Throws<Exception>(() => Banc.Attendre(() => ApiService.GetUtilisateursDataTableAsync()));
+
+                Banc.ContexteUi();
+                using (var dialogues = new Dialogues())
+                using (var f = new FormAdmin(ctx))
+                {
+                    f.Show();
+                    Assert.True(Banc.FinChargement());
+                    Assert.NotEmpty(dialogues.Titres); // Les erreurs sont dites
+                    var config = Banc.Champ<TabPage>(f, "tabConfig");
+                    Assert.False(config.Enabled);
+                    Assert.Equal("-", Banc.Champ<Label>(f, "lblStatScansToday").Text); // Inconnu, pas zéro
+
+                    // Serveur revenu : les champs restés vides n'écrasent pas sa configuration
+                    ApiService.BaseUrl = api;
+                    Banc.Champ<TabControl>(f, "tabAdmin").SelectedTab = config;
+                    Bouton(f, "tabConfig", "Enregistrer").PerformClick();
+                    Assert.False(Banc.Pomper(() => dialogues.Titres.Contains("Succès"), 3));
+                }
+                dynamic conf = Banc.Attendre<object>(async () => await ApiService.GetConfigFtpAsync());
+                Assert.Equal("ftp.cabinet.example", (string)conf.ftp_host);
             }
         }
 
@@ -258,6 +303,7 @@ namespace ClariDocPro.Tests
                 using (var f = new FormAdmin(ctx))
                 {
                     f.Show();
+                    Assert.True(Banc.FinChargement());
                     var societes = Banc.Champ<DataGridView>(f, "dgvClients");
                     Assert.True(Banc.Pomper(() => societes.DataSource is DataTable t && t.Rows.Count == 1));
                     Assert.Equal("EXPIRÉ", ((DataTable)societes.DataSource).Rows[0]["statut"]);
@@ -275,6 +321,7 @@ namespace ClariDocPro.Tests
                 using (var f = new FormAdmin(ctx))
                 {
                     f.Show();
+                    Assert.True(Banc.FinChargement());
                     Assert.Null(Banc.Champ<TabPage>(f, "tabClients"));
                     Banc.Champ<TabControl>(f, "tabAdmin").SelectedTab = Banc.Champ<TabPage>(f, "tabUsers");
                     var utilisateurs = Banc.Champ<DataGridView>(f, "dgvUsers");

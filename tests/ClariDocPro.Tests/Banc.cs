@@ -138,6 +138,9 @@ namespace ClariDocPro.Tests
         // Avant de libérer le contexte : les opérations FTP lancées par un formulaire finissent sur le fil UI, pompé jusqu'à ce qu'elles aient rendu la connexion
         public static bool FinOperationsFtp(AppContext ctx) => Pomper(() => Champ<SemaphoreSlim>(ctx.Ftp, "_verrou").CurrentCount == 1);
 
+        // Écran d'attente refermé : les chargements du formulaire sont finis, aucun ne se poursuit dans le test suivant
+        public static bool FinChargement() => Pomper(() => typeof(CSharp_CarmeraDll.LoaderManager).GetField("loaderForm", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) == null);
+
         public static bool Pomper(Func<bool> condition, int secondes = 20)
         {
             var fin = DateTime.Now.AddSeconds(secondes);
@@ -179,6 +182,7 @@ namespace ClariDocPro.Tests
     {
         public readonly List<string> Titres = new List<string>();
         private readonly System.Windows.Forms.Timer _minuterie = new System.Windows.Forms.Timer { Interval = 50 };
+        private readonly HashSet<Form> _vus = new HashSet<Form>();
 
         public Dialogues(Action<Form> repondre = null)
         {
@@ -187,8 +191,12 @@ namespace ClariDocPro.Tests
                 foreach (var f in Application.OpenForms.OfType<Form>().ToList())
                 {
                     if (!f.Modal || !f.Visible) continue;
-                    Titres.Add(f.Text);
-                    repondre?.Invoke(f);
+                    // Un dialogue encore visible au tour suivant n'est noté qu'une fois
+                    if (_vus.Add(f))
+                    {
+                        Titres.Add(f.Text);
+                        repondre?.Invoke(f);
+                    }
                     if (f.DialogResult == DialogResult.None) f.Close();
                 }
             };

@@ -194,7 +194,7 @@ namespace ClariDocPro.Services
                 }
             }
             catch { }
-            return new DataTable();
+            throw new Exception("Le serveur n'a pas renvoyé la liste des utilisateurs."); // Une liste vide passerait pour une vraie
         }
 
         public static async Task<bool> AjouterUtilisateurAsync(string prenomNom, string email, string password, string role, int clientId)
@@ -339,7 +339,7 @@ namespace ClariDocPro.Services
                 }
             }
             catch { }
-            return new DataTable();
+            throw new Exception("Le serveur n'a pas renvoyé la liste des appareils.");
         }
 
         public static async Task<bool> ToggleMachineActiveAsync(int machineId)
@@ -487,7 +487,7 @@ namespace ClariDocPro.Services
                 }
             }
             catch { }
-            return new DataTable();
+            throw new Exception("Le serveur n'a pas renvoyé le journal.");
         }
 
         public static async Task<DataTable> GetFichiersAsync()
@@ -507,7 +507,7 @@ namespace ClariDocPro.Services
                 }
             }
             catch { }
-            return new DataTable();
+            throw new Exception("Le serveur n'a pas renvoyé la liste des fichiers.");
         }
 
         public static async Task<dynamic> GetDashboardStatsAsync()
@@ -579,7 +579,7 @@ namespace ClariDocPro.Services
             }
             catch
             {
-                return new { TotalUsers = 0, TotalFiles = 0, TotalSpaceStr = "0 MB", ScansAujourdhui = 0, ScansMois = 0, UtilisateursActifs = 0, LastUpload = "-", Historique7Jours = new DataTable() };
+                return new { TotalUsers = "-", TotalFiles = "-", TotalSpaceStr = "-", ScansAujourdhui = "-", ScansMois = "-", UtilisateursActifs = "-", LastUpload = "-", Historique7Jours = new DataTable() };
             }
         }
     }

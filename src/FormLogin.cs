@@ -46,6 +46,7 @@ namespace CSharp_CarmeraDll
             lblMotDePasse = new Label { Text = "Mot de passe", Font = ThemeManager.GetFont(9, FontStyle.Bold), ForeColor = ThemeManager.Secondary, Location = new Point(90, 205), Size = new Size(340, 22) };
             txtMotDePasse = new TextBox { Font = ThemeManager.GetFont(11, FontStyle.Regular), Location = new Point(90, 230), Size = new Size(340, 30), PasswordChar = '●', BorderStyle = BorderStyle.FixedSingle };
 
+            txtEmail.PreviewKeyDown += (s, e) => { if (e.KeyCode == Keys.Return) e.IsInputKey = true; }; // Entrée va au champ suivant, pas au bouton par défaut
             txtEmail.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) txtMotDePasse.Focus(); };
             txtMotDePasse.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) BtnConnexion_Click(null, null); };
 

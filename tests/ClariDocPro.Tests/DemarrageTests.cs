@@ -100,7 +100,13 @@ namespace ClariDocPro.Tests
                 using (var f = new FormLogin(ctx))
                 {
                     f.Show();
-                    Banc.Champ<TextBox>(f, "txtEmail").Text = "admin";
+                    var email = Banc.Champ<TextBox>(f, "txtEmail");
+                    email.Text = "admin";
+                    // Entrée dans le nom d'utilisateur : le champ la garde pour passer au mot de passe, le bouton par défaut ne la prend pas
+                    var entree = Message.Create(email.Handle, 0x100 /* WM_KEYDOWN */, (IntPtr)Keys.Return, IntPtr.Zero);
+                    Assert.Equal(PreProcessControlState.MessageNeeded, email.PreProcessControlMessage(ref entree));
+                    Assert.Equal("", Banc.Champ<Label>(f, "lblErreur").Text);
+
                     Banc.Champ<Button>(f, "btnConnexion").PerformClick();
 
                     Assert.Equal("Tous les champs sont requis.", Banc.Champ<Label>(f, "lblErreur").Text);

@@ -209,6 +209,7 @@ namespace ClariDocPro
                     };
                     var ftpFresh = new FtpManager(sessionFraiche);
                     bool ok = await ftpFresh.ConnecterAsync();
+                    if (!ok) ftpFresh.Dispose();
                     return ok ? ftpFresh : null;
                 });
                 Sync.Demarrer();

@@ -310,6 +310,7 @@ namespace CSharp_CarmeraDll
                     }
                 }
 
+                if (path != currentFtpPath) return; // Un autre dossier a été choisi entre-temps : sa propre liste s'affiche
                 dgvFiles.DataSource = listeFiltree;
 
                 if (!dgvFiles.Columns.Contains("imgCol"))
@@ -578,7 +579,7 @@ namespace CSharp_CarmeraDll
             prompt.AcceptButton = confirmation;
             prompt.CancelButton = cancel;
             
-            return prompt.ShowDialog() == DialogResult.OK ? inputBox.Text.Trim() : "";
+            using (prompt) return prompt.ShowDialog() == DialogResult.OK ? inputBox.Text.Trim() : "";
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using ClariDocPro.Services;
 using CSharp_CarmeraDll;
@@ -133,6 +134,7 @@ namespace ClariDocPro.Tests
 
                 Banc.ContexteUi();
                 using (var f = new FormHistory(ctx))
+                try
                 {
                     f.Show();
                     var arbre = Banc.Champ<TreeView>(f, "tvFolders");
@@ -152,12 +154,16 @@ namespace ClariDocPro.Tests
                     arbre.SelectedNode = arbre.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "Factures");
                     Assert.True(Banc.Pomper(() => grille.Rows.Count == 1 && grille.Rows[0].Cells["nom_fichier"].Value?.ToString() == "f1.jpg"));
 
+                    // Chargement d'un dossier choisi avant, fini après : la grille garde le dossier courant
+                    typeof(FormHistory).GetMethod("RafraichirGrilleFichiers", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, new object[] { "/DEMO" });
+                    Assert.False(Banc.Pomper(() => grille.Rows.Count != 1, 6));
+
                     var utiliser = f.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<Button>()).Single(b => b.Text.Contains("UTILISER CE DOSSIER"));
                     utiliser.PerformClick();
                     Assert.Equal(DialogResult.OK, f.DialogResult);
                     Assert.Equal("/DEMO/Factures", f.SelectedPath);
                 }
-                Assert.True(Banc.FinOperationsFtp(ctx));
+                finally { Assert.True(Banc.FinOperationsFtp(ctx)); }
             }
         }
     }

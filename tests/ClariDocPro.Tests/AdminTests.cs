@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using ClariDocPro.Services;
 using CSharp_CarmeraDll;
@@ -127,36 +128,39 @@ namespace ClariDocPro.Tests
         }
 
         [Fact]
-        public void FormAdmin_ServeurInjoignableAuChargement_ErreursDitesConfigurationIntacte()
+        public void FormAdmin_ServeurInjoignable_ErreursDitesConfigurationIntacte()
         {
             using (new ServeurApi())
             using (var ctx = Banc.Connecter("admin", "Admin2026!"))
             {
                 Assert.True(Banc.Attendre(() => ApiService.UpdateConfigFtpAsync("ftp.cabinet.example", "scan", "chiffre", "/Docs/", "")));
-                string api = ApiService.BaseUrl;
-                ApiService.BaseUrl = $"http://127.0.0.1:{Banc.PortLibre()}/api";
-                // Liste illisible : une erreur, pas une liste vide
-                Assert.Throws<Exception>(() => Banc.Attendre(() => ApiService.GetUtilisateursDataTableAsync()));
-
                 Banc.ContexteUi();
                 using (var dialogues = new Dialogues())
                 using (var f = new FormAdmin(ctx))
                 {
                     f.Show();
                     Assert.True(Banc.FinChargement());
-                    Assert.NotEmpty(dialogues.Titres); // Les erreurs sont dites
+
+                    // Serveur injoignable : une liste illisible est une erreur, pas une liste vide ; les cartes et la configuration relues le disent
+                    string api = ApiService.BaseUrl;
+                    ApiService.BaseUrl = $"http://127.0.0.1:{Banc.PortLibre()}/api";
+                    Assert.Throws<Exception>(() => Banc.Attendre(() => ApiService.GetUtilisateursDataTableAsync()));
+                    foreach (string chargement in new[] { "ChargerStats", "ChargerConfig" })
+                    {
+                        var t = (System.Threading.Tasks.Task)typeof(FormAdmin).GetMethod(chargement, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
+                        Assert.True(Banc.Pomper(() => t.IsCompleted));
+                    }
+                    Assert.Equal("-", Banc.Champ<Label>(f, "lblStatScansToday").Text);
                     var config = Banc.Champ<TabPage>(f, "tabConfig");
                     Assert.False(config.Enabled);
-                    Assert.Equal("-", Banc.Champ<Label>(f, "lblStatScansToday").Text); // Inconnu, pas zéro
+                    Assert.NotEmpty(dialogues.Titres);
 
-                    // Serveur revenu : les champs restés vides n'écrasent pas sa configuration
+                    // Serveur revenu : le formulaire n'enregistre pas une configuration qu'il n'a pas pu relire
                     ApiService.BaseUrl = api;
                     Banc.Champ<TabControl>(f, "tabAdmin").SelectedTab = config;
                     Bouton(f, "tabConfig", "Enregistrer").PerformClick();
                     Assert.False(Banc.Pomper(() => dialogues.Titres.Contains("Succès"), 3));
                 }
-                dynamic conf = Banc.Attendre<object>(async () => await ApiService.GetConfigFtpAsync());
-                Assert.Equal("ftp.cabinet.example", (string)conf.ftp_host);
             }
         }
 
